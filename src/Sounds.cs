@@ -1,11 +1,12 @@
 /*
  * The save chime. Tones are made in code as a 16-bit mono WAV in memory and played by
- * SoundPlayer, which plays without blocking the caller: two short rising tones normally, and the
- * opening notes of a sleigh-bell tune for the festive look.
+ * SoundPlayer on a thread of its own, so the caller never waits: two short rising tones normally,
+ * and the opening notes of a sleigh-bell tune for the festive look.
  */
 using System;
 using System.IO;
 using System.Media;
+using System.Threading;
 
 namespace LiteClip {
     static class Sounds {
@@ -16,9 +17,14 @@ namespace LiteClip {
             double[] notes = festive
                 ? new[] { 659.3, 0.12, 659.3, 0.12, 659.3, 0.24, 659.3, 0.12, 659.3, 0.12, 659.3, 0.24, 659.3, 0.12, 784.0, 0.12, 523.3, 0.18, 587.3, 0.06, 659.3, 0.3 }
                 : new[] { 880.0, 0.09, 1318.5, 0.14 };
-            try {
-                new SoundPlayer(Wave(notes)).Play();
-            } catch (Exception e) { Log.Write("Chime failed: " + e.Message); }
+            SoundPlayer player = new SoundPlayer(Wave(notes));
+            // Played to the end on a thread of its own, which keeps the tones in memory while they
+            // play and never holds up the caller.
+            new Thread(delegate () {
+                try { player.PlaySync(); }
+                catch (Exception e) { Log.Write("Chime failed: " + e.Message); }
+                finally { player.Dispose(); }
+            }) { IsBackground = true }.Start();
         }
 
         static MemoryStream Wave(double[] notes) {
