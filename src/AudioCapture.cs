@@ -71,11 +71,12 @@ namespace LiteClip {
                 long written = 0;
                 foreach (Chunk chunk in span) {
                     long start = Bytes(chunk.End - from, format) - chunk.Data.Length;
-                    // Loopback delivers nothing while nothing plays, so a gap of more than a tenth
+                    // The first piece is placed at its own time, after silence for any gap. Later,
+                    // loopback delivers nothing while nothing plays, so a gap of more than a tenth
                     // of a second is written as silence; smaller differences are only the jitter
                     // of arrival times, and the sound stays continuous.
                     long gap = Math.Min(start, total) - written;
-                    if (gap > format.AverageBytesPerSecond / 10)
+                    if (gap > (written == 0 ? 0 : format.AverageBytesPerSecond / 10))
                         for (; gap > 0; gap -= silence.Length) {
                             int part = (int)Math.Min(gap, silence.Length);
                             writer.Write(silence, 0, part);

@@ -2,8 +2,8 @@
  * Turns what is in memory into an MP4 file. The last seconds are taken from the recorder's video
  * ring and piped into ffmpeg as they are, without re-encoding, and the game sound and microphone
  * of the same span are written to temporary WAV files that start at the first picture, so ffmpeg
- * only has to encode them as AAC beside the pictures. Anything that stops a save ends in an
- * exception whose message the person can read.
+ * only has to mix them and encode them as AAC beside the pictures. Anything that stops a save
+ * ends in an exception whose message the person can read.
  */
 using System;
 using System.Collections.Generic;
@@ -40,7 +40,9 @@ namespace LiteClip {
                 StringBuilder arguments = new StringBuilder("-hide_banner -loglevel error -f mpegts -i pipe:0");
                 foreach (string wave in sounds) arguments.Append(" -i \"" + wave + "\"");
                 arguments.Append(" -map 0:v");
-                for (int i = 1; i <= sounds.Count; i++) arguments.Append(" -map " + i + ":a");
+                // Both sounds become one track, each at its own level: most players play only the first.
+                if (sounds.Count == 2) arguments.Append(" -filter_complex \"[1:a][2:a]amix=inputs=2:normalize=0[a]\" -map \"[a]\"");
+                else for (int i = 1; i <= sounds.Count; i++) arguments.Append(" -map " + i + ":a");
                 arguments.Append(" -c:v copy -c:a aac -b:a 160k -movflags +faststart \"" + path + "\"");
                 Run(active.Ffmpeg, arguments.ToString(), snapshot);
                 length = snapshot.Seconds;
