@@ -136,7 +136,7 @@ namespace LiteClip {
                 capture = "gfxcapture=hwnd=" + window.ToInt64() + ":max_framerate=" + (settings.Fps * 4)
                     + ":resize_mode=scale_aspect:width=-2:height=-2,fps=" + settings.Fps;
             else if (backupCapture)
-                capture = "ddagrab=output_idx=" + settings.MonitorIndex + ":framerate=" + settings.Fps + ":draw_mouse=1";
+                capture = "ddagrab=output_idx=" + Math.Min(settings.MonitorIndex, Screen.AllScreens.Length - 1) + ":framerate=" + settings.Fps + ":draw_mouse=1";
             else
                 capture = "gfxcapture=hmonitor=" + Native.MonitorHandle(CapturedScreen()) + ":max_framerate=" + (settings.Fps * 4)
                     + ":resize_mode=scale_aspect,fps=" + settings.Fps;

@@ -871,10 +871,12 @@ namespace LiteClip {
             if (settings.Welcomed && otherCopy) {
                 Text("BannerText", "Another LiteClip is open too, probably your old one. Running both slows your PC, and only one can use " + key + ".");
                 Get<Button>("BannerButton").Content = "Close the other one";
+                Get<Button>("BannerButton").IsEnabled = true;
                 Display("Banner", true);
             } else if (settings.Welcomed && !hotkeyOk && !capturing) {
                 Text("BannerText", "Another app is using " + key + ", so your save key won't work yet.");
                 Get<Button>("BannerButton").Content = "Pick another key";
+                Get<Button>("BannerButton").IsEnabled = true;
                 Display("Banner", true);
             } else if (settings.Welcomed && pendingUpdate != null) {
                 Text("BannerText", (applyingUpdate
