@@ -214,8 +214,8 @@ namespace LiteClip {
                     // Each attempt starts with an empty ring, so a clip never spans two ffmpeg
                     // runs.
                     ring.Reset();
-                    bool froze = false;
-                    try { froze = Record(encoder, backupCapture); }
+                    bool worked = false;
+                    try { worked = Record(encoder, backupCapture); }
                     catch (Exception e) { LastError = e.Message; Log.Write("Recording error: " + e.Message); }
                     if (stop) break;
 
@@ -226,7 +226,7 @@ namespace LiteClip {
                     }
                     // A run that reached Recording clears the count, so only runs that never
                     // buffered half a second accumulate.
-                    failures = froze ? 0 : failures + 1;
+                    failures = worked ? 0 : failures + 1;
                     // For screen capture, every third consecutive failure flips the capture
                     // method: at 3 it switches to ddagrab, and at 6 it switches back.
                     if (!GameOnly && failures > 0 && failures % 3 == 0) { backupCapture = !backupCapture; Log.Write("Switching to " + (backupCapture ? "backup" : "main") + " capture method"); }
@@ -319,7 +319,7 @@ namespace LiteClip {
             process = null;
             }
             }
-            // Run takes this result as froze: true resets its failure count.
+            // Run takes this result as worked: true resets its failure count.
             return working;
         }
     }
