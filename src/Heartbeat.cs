@@ -72,7 +72,7 @@ namespace LiteClip {
                     CreateParams p = base.CreateParams;
                     // These styles keep the dot from taking focus, from showing in Alt+Tab, and
                     // from catching clicks, and keep it above other windows.
-                    p.ExStyle |= unchecked((int)0x8000000) | 0x00000080 | 0x00000020 | 0x00000008; // WS_EX_NOACTIVATE | WS_EX_TOOLWINDOW | WS_EX_TRANSPARENT | WS_EX_TOPMOST
+                    p.ExStyle |= 0x8000000 | 0x00000080 | 0x00000020 | 0x00000008; // WS_EX_NOACTIVATE | WS_EX_TOOLWINDOW | WS_EX_TRANSPARENT | WS_EX_TOPMOST
                     return p;
                 }
             }

@@ -32,8 +32,7 @@ namespace LiteClip
             // notice.
             try
             {
-            Window existing = current;
-            if (existing != null) existing.Close();
+            if (current != null) current.Close();
             // Starts far off-screen so the user never sees it in the wrong spot before it is
             // measured and moved.
             Window window = new Window

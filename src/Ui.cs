@@ -282,19 +282,17 @@ namespace LiteClip {
             Click("DialogCancel", CloseDialog);
             Click("DialogOk", AcceptDialog);
 
-            foreach (int seconds in Lengths) {
-                // Each handler keeps its own copy of the value; the for loop below needs this
-                // because its counter is one variable shared by every pass.
-                int length = seconds;
+            foreach (int length in Lengths) {
                 Picked("Len" + length, delegate { settings.ClipSeconds = length; Changed(true); });
             }
             foreach (int rate in Rates) {
-                int frames = rate;
-                Picked("F" + frames, delegate { settings.Fps = frames; Changed(true); });
+                Picked("F" + rate, delegate { settings.Fps = rate; Changed(true); });
             }
             // Quality and look both run from 0 to 2, matching the controls Q0 to Q2 and Look0 to
             // Look2 and the three rows of Looks.
             for (int i = 0; i < 3; i++) {
+                // Each handler keeps its own copy of the value, because the for loop's counter is
+                // one variable shared by every pass.
                 int level = i;
                 Picked("Q" + level, delegate { settings.Quality = level; Changed(true); });
                 Picked("Look" + level, delegate { settings.Look = level; Changed(false); ApplyLook(); });
@@ -405,7 +403,7 @@ namespace LiteClip {
             // Example: with VideoKbps at 8000 and a 30-second clip, 8000 * 3 / 2 = 12000, times 30
             // = 360000, divided by 8 = 45000, divided by 1000 = 45, shown as 45 MB; any result
             // under 10 shows as 10.
-            int worstCase = (int)(settings.VideoKbps * 3 / 2 * settings.ClipSeconds / 8 / 1000);
+            int worstCase = settings.VideoKbps * 3 / 2 * settings.ClipSeconds / 8 / 1000;
             Text("MemoryText", "The clip waiting in memory takes up to about " +
                 Math.Max(10, worstCase) + " MB.");
             Text("PrivacyBuffer", "Only the last " + length + ", held in memory and constantly thrown away. A video file is made only when you save a clip.");
