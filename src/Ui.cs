@@ -170,9 +170,9 @@ namespace LiteClip {
             this.testing = testing;
             // Main.xaml is read from the assembly's embedded resources; if it is absent, the
             // stream is null and XamlReader.Load throws, so the Ui can't be built at all.
-            using (Stream window = Assembly.GetExecutingAssembly()
+            using (Stream xaml = Assembly.GetExecutingAssembly()
                     .GetManifestResourceStream("Main.xaml"))
-                Window = (Window)XamlReader.Load(window);
+                Window = (Window)XamlReader.Load(xaml);
             thumbnails = new Thumbnails(Recorder.FindFfmpeg(), Window.Dispatcher);
             Wire();
             ShowSettings();
@@ -347,7 +347,7 @@ namespace LiteClip {
         void ShowSettings() {
             // Saves and restores the caller's loading value, so the flag stays true afterwards
             // when the constructor calls this and goes back to false when FinishWelcome calls it.
-            bool first = loading;
+            bool wasLoading = loading;
             loading = true;
             // A saved length or rate that isn't one of the offered values still checks the nearest
             // button, but the saved value itself is left as it is. Quality and Look must be 0 to
@@ -364,7 +364,7 @@ namespace LiteClip {
             Get<CheckBox>("StartupToggle").IsChecked = !testing && StartsWithWindows();
             Get<CheckBox>("WelcomeMic").IsChecked = settings.Microphone;
             ListTargets();
-            loading = first;
+            loading = wasLoading;
             UpdateTexts();
         }
 
@@ -433,7 +433,7 @@ namespace LiteClip {
         void ListTargets() {
             // Saved and restored as in ShowSettings, so filling the box doesn't reach PickTarget
             // and save the list's own choice back.
-            bool first = loading;
+            bool wasLoading = loading;
             loading = true;
             ComboBox box = Get<ComboBox>("TargetBox");
             box.Items.Clear();
@@ -468,7 +468,7 @@ namespace LiteClip {
                 box.Items.Add("Only: " + Short(settings.GameTitle) + " (not open)");
             }
             box.SelectedIndex = choice;
-            loading = first;
+            loading = wasLoading;
         }
 
         /// <summary>
@@ -807,13 +807,13 @@ namespace LiteClip {
         void UpdateStatus() {
             string key = KeyNames.Of(settings.Hotkey);
             string length = LengthText(settings.ClipSeconds);
-            string headline, subline, side = "", state, dot, side2 = "Pause recording";
+            string headline, subline, barText = "", state, dot, pauseText = "Pause recording";
             bool canSave = false, recording = false;
             double fill = 0;
 
             if (paused || recorder == null) {
                 headline = "Paused"; subline = "Nothing is being recorded right now.";
-                state = "Paused"; dot = "Muted"; side2 = "Resume recording";
+                state = "Paused"; dot = "Muted"; pauseText = "Resume recording";
             } else if (recorder.State == RecorderState.Recording) {
                 recording = true;
                 // Saving is offered only in this branch and in Waiting when the recorder allows
@@ -828,7 +828,7 @@ namespace LiteClip {
                 // clip length are clamped to a full bar.
                 double seconds = recorder.BufferedSeconds;
                 fill = Math.Max(0, Math.Min(1, seconds / settings.ClipSeconds));
-                side = seconds >= settings.ClipSeconds - 1.5 ? "Full clip ready"
+                barText = seconds >= settings.ClipSeconds - 1.5 ? "Full clip ready"
                     : (int)seconds + " of " + settings.ClipSeconds + " seconds ready";
             } else if (recorder.State == RecorderState.Waiting) {
                 canSave = recorder.CanSave && !saving;
@@ -841,7 +841,7 @@ namespace LiteClip {
             } else if (recorder.State == RecorderState.Failed) {
                 headline = "Can't record right now"; subline = recorder.LastError;
                 state = "Not recording"; dot = "Bad";
-                side2 = "Try again";
+                pauseText = "Try again";
             } else {
                 // Any other state is shown as starting up.
                 headline = "Getting ready..."; subline = "This only takes a few seconds.";
@@ -851,7 +851,7 @@ namespace LiteClip {
             Text("Headline", headline);
             Text("Subline", subline);
             Text("SideStatus", state);
-            Text("BarText", side);
+            Text("BarText", barText);
             // Brushes are bound by resource name, so the dots pick up a later look change without
             // another call.
             Get<Ellipse>("Dot").SetResourceReference(Shape.FillProperty, dot);
@@ -862,7 +862,7 @@ namespace LiteClip {
             Get<ColumnDefinition>("BarFull").Width = new GridLength(fill, GridUnitType.Star);
             Get<ColumnDefinition>("BarEmpty").Width = new GridLength(1 - fill, GridUnitType.Star);
             Get<Button>("SaveButton").IsEnabled = canSave;
-            Get<Button>("PauseButton").Content = side2;
+            Get<Button>("PauseButton").Content = pauseText;
 
             // Only one banner shows at a time: another copy first, then a failed hotkey (hidden
             // while a new key is being chosen), then an available update.
@@ -891,9 +891,9 @@ namespace LiteClip {
                 // The icon depends only on the gold look and on recording, combined into a text
                 // key, so a new icon is made only when either changes.
                 bool gold = settings.Look == 2;
-                string key2 = gold + "|" + recording;
-                if (key2 != trayState) {
-                    trayState = key2;
+                string iconState = gold + "|" + recording;
+                if (iconState != trayState) {
+                    trayState = iconState;
                     System.Drawing.Icon old = tray.Icon;
                     // The first call finds trayState null, so it also creates the first icon and
                     // makes the tray visible; the old icon is disposed only after the new one is
