@@ -8,7 +8,6 @@ using System;
 using System.Threading;
 using System.Windows;
 using System.Windows.Threading;
-using ShutdownMode = System.Windows.ShutdownMode;
 
 namespace LiteClip {
     static class Program {
@@ -35,15 +34,15 @@ namespace LiteClip {
                     Log.Write("Error: " + e.Exception);
                     e.Handled = true;        // one bad event shouldn't end the app
                 };
-                Settings st = Settings.Load();
-                var ui = new Ui(st, false);
+                Settings settings = Settings.Load();
+                var ui = new Ui(settings, false);
                 app.SessionEnding += delegate { ui.Stop(); };
                 // Second launch asks us to show the window.
                 var wait = ThreadPool.RegisterWaitForSingleObject(show,
                     delegate { app.Dispatcher.BeginInvoke((Action)ui.Show); }, null, -1, false);
                 // The window starts hidden only when --minimized was passed and the welcome was
                 // already seen.
-                if (Array.IndexOf(args, "--minimized") < 0 || !st.Welcomed) ui.Show();
+                if (Array.IndexOf(args, "--minimized") < 0 || !settings.Welcomed) ui.Show();
                 app.Run();
                 // Unregistered after the dispatcher loop returns, so the show callback no longer
                 // queues work on a finished dispatcher.

@@ -225,7 +225,7 @@ namespace LiteClip
         {
             // Raises Click directly, which skips mouse input and doesn't check IsEnabled, then
             // pumps so handlers and layout can finish.
-            button.RaiseEvent(new System.Windows.RoutedEventArgs(ButtonBase.ClickEvent));
+            button.RaiseEvent(new RoutedEventArgs(ButtonBase.ClickEvent));
             Pump(350);
         }
         static void Click(string name) { Press(Part<Button>(name)); }
@@ -271,7 +271,7 @@ namespace LiteClip
             picture.Render(root);
             PngBitmapEncoder encoder = new PngBitmapEncoder();
             encoder.Frames.Add(BitmapFrame.Create(picture));
-            using (System.IO.FileStream stream = System.IO.File.Create(Path.Combine(folder, name + ".png")))
+            using (FileStream stream = File.Create(Path.Combine(folder, name + ".png")))
                 encoder.Save(stream);
         }
     }

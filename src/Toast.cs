@@ -77,8 +77,8 @@ namespace LiteClip
             // The screen's working area is in device pixels; TransformFromDevice turns it into WPF
             // units so placement is right on scaled displays. Example: at 150% scaling, a right
             // edge at 1920 pixels becomes 1280.
-            System.Windows.Point corner = System.Windows.PresentationSource.FromVisual(window).CompositionTarget.TransformFromDevice
-                .Transform(new System.Windows.Point(screen.WorkingArea.Right, screen.WorkingArea.Top));
+            Point corner = PresentationSource.FromVisual(window).CompositionTarget.TransformFromDevice
+                .Transform(new Point(screen.WorkingArea.Right, screen.WorkingArea.Top));
             window.Left = corner.X - window.ActualWidth - 16;     // top right
             window.Top = corner.Y + 16;
             current = window;
